@@ -33,7 +33,7 @@ namespace SOLNOTEC.Devices
 
     internal bool retryRequired() => (DateTime.UtcNow < retryAfter);
 
-    public override string ToString() => $"{base.ToString()},{isOn},{acMode},{heatApi},{coolApi},{fanApi},{vaneApi},{humidity},{isAvailable}";
+    public override string ToString() => $"{base.ToString()},{isOn},{acMode},{heatApi},{coolApi},{fanApi},{vaneApi},{currentTemp},{humidity},{isAvailable}";
 
     private readonly SOLNOTECKumo adapter;
     internal void setRetryAfter(int s) { retryAfter = DateTime.UtcNow.AddSeconds(s); }
@@ -379,8 +379,7 @@ namespace SOLNOTEC.Devices
       string temp;
       JToken answer;
 
-      // Snapshot used to detect change; only fields in ToString count, so a change in current
-      // temperature alone returns false.
+      // Snapshot used to detect change; only fields in ToString count.
       string before = ToString();
 
       // Availability

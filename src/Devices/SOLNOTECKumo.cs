@@ -26,6 +26,8 @@ namespace SOLNOTEC.Devices
         private bool rateLimited = false;
         public Action<string> onToken;
         string currentAppVersion = ai.hq(956646584);
+        string currentApiUrl = ai.hq(956647263);
+        string currentSocketUrl = ai.hq(956648055);
         int pollingInterval = 60;
 		private Dictionary<string, KumoHVAC> devices = new Dictionary<string, KumoHVAC>();
         private SOLNOTECSocketIO pushSocket;
@@ -37,6 +39,8 @@ namespace SOLNOTEC.Devices
         }
 
         public string appVersion { get { return currentAppVersion; } set { currentAppVersion = value; } }
+        public string apiUrl { get { return currentApiUrl; } set { currentApiUrl = value; } }
+        public string socketUrl { get { return currentSocketUrl; } set { currentSocketUrl = value; } }
         public override int pollingSeconds { get { return pollingInterval; } set { pollingInterval = value; } }
         public string refreshToken { get { return currentRefreshToken; } }
 		public Dictionary<string, KumoHVAC> Devices { get { return devices; } }
@@ -102,7 +106,7 @@ namespace SOLNOTEC.Devices
         private SOLNOTECHttp createHttp()
         {
             var http = new SOLNOTECHttp(false, true) { onConsole = onConsole, onException = onException };
-            http.Link(ai.hq(956647263), 20, ai.hq(956646595));
+            http.Link(apiUrl, 20, ai.hq(956646595));
             http.AddAcceptHeader(ai.hq(956646595));
             http.AddDefaultHeader(ai.hq(956647206), appVersion);
             http.AddDefaultHeader(ai.hq(956647186), ai.hq(956647168));
@@ -288,7 +292,7 @@ namespace SOLNOTEC.Devices
                 if (state is JArray) { state = ((JArray)state).FirstOrDefault(); }
                 device = new KumoHVAC(this, address, (string)b[ai.hq(956647581)], info, profile, state as JObject, isCentigrade);
                 device.onConsole = onConsole; device.onException = onException;
-                device.dop(info); device.dop(profile);
+                device.apiStatus(info); device.apiStatus(profile);
                 lock (Devices) { Devices[address] = device; }
                 onConsole?.Invoke(string.Format(ai.hq(956647558), device));
                 onAdd?.Invoke(device);
@@ -298,12 +302,12 @@ namespace SOLNOTEC.Devices
                 return false;
             }
             /// A recent command holds the reported status
-            if (device.abz()) { return false; }
+            if (device.retryRequired()) { return false; }
             var name = (string)b[ai.hq(956647581)];
             bool updated = !string.IsNullOrEmpty(name) && name != device.Name;
             if (updated) { device.Name = name; }
-            updated |= device.dop(info);
-            if (d) { updated |= device.dop(getJson(ai.hq(956647642), ai.hq(956647625) + address) as JObject); }
+            updated |= device.apiStatus(info);
+            if (d) { updated |= device.apiStatus(getJson(ai.hq(956647642), ai.hq(956647625) + address) as JObject); }
             if (updated) { onUpdate?.Invoke(device); }
             return updated;
         }
@@ -368,8 +372,8 @@ namespace SOLNOTEC.Devices
                     return false;
                 }
                 /// Hold the status briefly so polls do not overwrite it
-                device.abz(15);
-                if (device.dop(commands)) { onUpdate?.Invoke(device); }
+                device.setRetryAfter(15);
+                if (device.apiStatus(commands)) { onUpdate?.Invoke(device); }
                 return true;
             }
             catch (Exception ex) { onException?.Invoke(ai.hq(956648352), ex); }
@@ -396,7 +400,7 @@ namespace SOLNOTEC.Devices
                     socket.onEvent = handlePushEvent;
                     socket.onRefused = handlePushRefused;
                     socket.onClosed = handlePushClosed;
-                    socket.Link(ai.hq(956648055), token);
+                    socket.Link(socketUrl, token);
                     pushSocket = socket;
                     socket.Open();
                 }
@@ -493,8 +497,8 @@ namespace SOLNOTEC.Devices
                 lock (Devices) { Devices.TryGetValue(address, out device); }
                 if (device == null) { return; }
                 bool updated = false;
-                if (b == ai.hq(956648774)) { updated = device.dop(body); }      /// a full device status report
-                else if (b == ai.hq(956648112)) { updated = device.doo((string)body[ai.hq(956648745)]); }        /// an online presence update
+                if (b == ai.hq(956648774)) { updated = device.apiStatus(body); }      /// a full device status report
+                else if (b == ai.hq(956648112)) { updated = device.apiAvailable((string)body[ai.hq(956648745)]); }        /// an online presence update
                 else if (b == ai.hq(956648754)) { var firmware = (string)body[ai.hq(956648732)]; if (!string.IsNullOrEmpty(firmware) && firmware != ai.hq(956648714)) { device.FirmwareVersion = firmware; } }      /// firmware information
                 if (updated) { onUpdate?.Invoke(device); }
             }

@@ -68,9 +68,8 @@ namespace SOLNOTEC.License
 
         if (group.Success)
         {
-          // Group numbers assume the first pattern, where group 1 is the "Home OS " prefix text;
-          // under the second pattern group 1 is the first number and groups 2 and 3 come from
-          // later positions.
+          // Both patterns put the version text in group 1 and its major and minor numbers in
+          // groups 2 and 3.
           _major = int.Parse(group.Groups[2].Value);
           _minor  = int.Parse(group.Groups[3].Value);
           _versionString = group.Groups[1].Value;
@@ -87,7 +86,7 @@ namespace SOLNOTEC.License
       
       var m = Match.Empty;
 
-      foreach (var x in new string[] { "(Home +OS +)(\\d+)\\.(\\d+)\\.(\\d+)\\.(\\d+)", "OS +(\\d+)\\.(\\d+)\\.(\\d+)\\.(\\d+)-(\\d+)" })
+      foreach (var x in new string[] { "Home +OS +((\\d+)\\.(\\d+)\\.(\\d+)\\.(\\d+))", "OS +((\\d+)\\.(\\d+)\\.(\\d+)\\.(\\d+)-(\\d+))" })
       {
         // Both patterns are anchored to the end of the output, so trailing text after the version
         // makes the match fail.

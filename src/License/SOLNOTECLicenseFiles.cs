@@ -340,7 +340,7 @@ namespace SOLNOTEC.License
 
       try
       {
-        return Support.SOLNOTECFile.Exists(SOLNOTECLicensePaths.pOptions, SOLNOTECLicensePaths.pDevelopment);
+        return Support.SOLNOTECFile.Exists(SOLNOTECLicensePaths.cOptions, SOLNOTECLicensePaths.cDevelopment);
       }
       catch (Exception ex)
       {
