@@ -51,6 +51,7 @@ namespace SOLNOTEC.Tests
       Assert.Empty(SOLNOTECLicenseFiles.list(folder));
 
       SOLNOTECLicenseFiles.ensureDirs();
+      SOLNOTECLicenseFiles.clearFolder(SOLNOTECLicensePaths.cOptions);
       Assert.False(SOLNOTECLicenseFiles.isDevelopment());
       SOLNOTECLicenseFiles.writeFlag(SOLNOTECLicensePaths.cOptions, SOLNOTECLicensePaths.cDevelopment);
       Assert.True(SOLNOTECLicenseFiles.isDevelopment());
