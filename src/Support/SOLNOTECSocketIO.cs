@@ -36,7 +36,7 @@ namespace SOLNOTEC.Support
         ExtraHeaders = new Dictionary<string, string> { ["Authorization"] = "Bearer " + token }
       });
       socket.OnConnected += (s, e) => { if (!disposed) onReady?.Invoke(); };
-      socket.OnError += (s, e) => { onRefused?.Invoke(e); close(e); };
+      socket.OnError += (s, e) => { if (disposed) return; onRefused?.Invoke(e); close(e); };
       socket.OnDisconnected += (s, e) => close(e);
       socket.OnAny((name, response) => { if (!disposed) onEvent?.Invoke(name, JArray.Parse(response.ToString())); });
     }
