@@ -66,6 +66,9 @@ namespace SOLNOTEC.Tests
         Assert.Equal(("heat", "heat", 21.5), (living.acMode, living.currentMode, living.currentTemp));
         Assert.DoesNotContain("heat", unit(kumo, "CB003").modes.Keys);
         Assert.False(unit(kumo, "BR002").hasSwing);
+
+        Assert.False(kumo.Link(home, "wrong"));
+        Assert.False(kumo.isLinked);
       }
     }
 

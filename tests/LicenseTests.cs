@@ -98,6 +98,12 @@ namespace SOLNOTEC.Tests
       Assert.True(SOLNOTECHomeVersion.atLeast(3, 12));
       Assert.False(SOLNOTECHomeVersion.atLeast(3, 13));
       Assert.False(SOLNOTECHomeVersion.atLeast(4, 0, true));
+
+      // A found version is cached for good, so the cache is cleared to try the first pattern.
+      typeof(SOLNOTECHomeVersion).GetField("_versionString", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, string.Empty);
+      lock (CrestronConsole.replies) CrestronConsole.replies["VER"] = "CP4 Cntrl Eng [v2.8000.00037] Home OS 3.11.4.2";
+      Assert.Equal("3.11.4.2", SOLNOTECHomeVersion.version());
+      Assert.False(SOLNOTECHomeVersion.atLeast(3, 12));
     }
   }
 }

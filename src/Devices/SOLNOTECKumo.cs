@@ -63,6 +63,7 @@ namespace SOLNOTEC.Devices
                 onBegin?.Invoke();
                 stopPolling();          // stop the polling service
                 stopPush();          // stop the push service
+                isLinked = false;
                 string account = (username ?? string.Empty).Trim();
                 if (account.Length == 0 || string.IsNullOrEmpty(password))
                 {
