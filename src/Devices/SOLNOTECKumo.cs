@@ -44,7 +44,7 @@ namespace SOLNOTEC.Devices
         public override int pollingSeconds { get { return pollingInterval; } set { pollingInterval = value; } }
         public string refreshToken { get { return currentRefreshToken; } }
 		public Dictionary<string, KumoHVAC> Devices { get { return devices; } }
-		private void setDevices(Dictionary<string, KumoHVAC> b) { devices = b; }
+		private void setDevices(Dictionary<string, KumoHVAC> value) { devices = value; }
         public void setConsole(Action<string> console)
         {
             onConsole = console;
@@ -113,24 +113,24 @@ namespace SOLNOTEC.Devices
             http.AddDefaultHeader(ai.hq(956647186), ai.hq(956647168));
             return http;
         }
-        private static bool isSuccess(HttpStatusCode? b) { return b.HasValue && (int)b.Value >= 200 && (int)b.Value < 300; }
-        private static JObject parseObject(string b) { try { return JToken.Parse(b ?? string.Empty) as JObject; } catch { return null; } }
-        private bool applyTokens(string b, string d)
+        private static bool isSuccess(HttpStatusCode? status) { return status.HasValue && (int)status.Value >= 200 && (int)status.Value < 300; }
+        private static JObject parseObject(string json) { try { return JToken.Parse(json ?? string.Empty) as JObject; } catch { return null; } }
+        private bool applyTokens(string access, string refresh)
         {
-            if (string.IsNullOrEmpty(b)) { return false; }
-            var claims = SOLNOTECAzureB2C.claims(b);
+            if (string.IsNullOrEmpty(access)) { return false; }
+            var claims = SOLNOTECAzureB2C.claims(access);
             long exp = (long?)claims[ai.hq(956647178)] ?? 0L;
-            var sessionID = claims[ai.hq(956647420)];
-            accessToken = b;
+            var session = claims[ai.hq(956647420)];
+            accessToken = access;
             // Expiry comes from the token's exp claim in Unix seconds, or 18 minutes from now if
             // absent, then one minute is taken off so a token is renewed before the server rejects
             // it. With exp = 1700000000 the cached token is treated as stale from 1699999940
             // onward.
             accessTokenExpires = (exp > 0 ? new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(exp) : DateTime.UtcNow.AddMinutes(18)).AddMinutes(-1);
-            if (sessionID != null) { sessionId = sessionID.ToString(); }
+            if (session != null) { sessionId = session.ToString(); }
             // The refresh token is replaced only when the server returns a new non-empty one, and
             // onToken fires only on a change, so callers can persist it without duplicate writes.
-            if (!string.IsNullOrEmpty(d) && d != currentRefreshToken) { currentRefreshToken = d; onToken?.Invoke(d); }
+            if (!string.IsNullOrEmpty(refresh) && refresh != currentRefreshToken) { currentRefreshToken = refresh; onToken?.Invoke(refresh); }
             // apiHttp may still be null on first sign-in; the bearer header is set on whichever
             // client exists when the token is applied.
             apiHttp?.AddBearerAuthentication(accessToken);
@@ -140,18 +140,18 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke(ai.hq(956647399));
             if (authHttp == null)  return false;
-            /// Reuse the cached access token while it is still (comfortably) valid.
+            // Reuse the cached access token while it is still (comfortably) valid.
             if (accessToken.Length > 0 && DateTime.UtcNow < accessTokenExpires) { return true; }
-            /// Prefer the persisted refresh token.
+            // Prefer the persisted refresh token.
             if (currentRefreshToken.Length > 0)
             {
                 string request = new JObject { [ai.hq(956647377)] = currentRefreshToken }.ToString(Formatting.None);
                 var response = parseObject(authHttp.postString(ai.hq(956647377), request, null, ai.hq(956646595)));
                 var status = authHttp.Response?.StatusCode;
                 if (isSuccess(status) && applyTokens((string)response?[ai.hq(956647367)], (string)response?[ai.hq(956647377)])) return true;
-                onConsole?.Invoke(string.Format(ai.hq(956647370), status == null ? (int?)null : (int)status.GetValueOrDefault()));
-                /// 400, 401 and 403 identify a bad refresh token - discard it and fall back to password sign in
-                /// Any other outcome is a fault not a verdict so keep the token and retry later
+                onConsole?.Invoke(string.Format(ai.hq(956647370), (int?)status));
+                // 400, 401 and 403 identify a bad refresh token - discard it and fall back to password sign in
+                // Any other outcome is a fault not a verdict so keep the token and retry later
                 if (!isSuccess(status) && status.GetValueOrDefault() != HttpStatusCode.BadRequest && status.GetValueOrDefault() != HttpStatusCode.Unauthorized && status.GetValueOrDefault() != HttpStatusCode.Forbidden)
                 {
                     onError?.Invoke(ai.hq(956647309) + (status == null ? ai.hq(956647000) : ((int)status.Value).ToString()) + ai.hq(956646984));
@@ -159,39 +159,39 @@ namespace SOLNOTEC.Devices
                 }
                 currentRefreshToken = string.Empty;
             }
-            /// Fall back to the username and password.
+            // Fall back to the username and password.
             if (DateTime.UtcNow < loginBlockedUntil)
             {
                 onError?.Invoke(string.Format(ai.hq(956646960), loginBlockedUntil.ToLocalTime()));
                 return false;
             }
-            string request2 = new JObject
+            string loginRequest = new JObject
             {
                 [ai.hq(956647142)] = accountName,
                 [ai.hq(956647127)] = accountPassword,
                 [ai.hq(956647108)] = appVersion
             }.ToString(Formatting.None);
-            var login = parseObject(authHttp.postString(ai.hq(956647095), request2, null, ai.hq(956646595)));
-            var status2 = authHttp.Response?.StatusCode;
-            if (isSuccess(status2) && applyTokens((string)login?[ai.hq(956647099)]?[ai.hq(956647367)], (string)login?[ai.hq(956647099)]?[ai.hq(956647377)])) return true;
+            var login = parseObject(authHttp.postString(ai.hq(956647095), loginRequest, null, ai.hq(956646595)));
+            var loginStatus = authHttp.Response?.StatusCode;
+            if (isSuccess(loginStatus) && applyTokens((string)login?[ai.hq(956647099)]?[ai.hq(956647367)], (string)login?[ai.hq(956647099)]?[ai.hq(956647377)])) return true;
             // 400, 401 and 403 mean the credentials were refused; password sign-in is then blocked
             // for 15 minutes so repeated polls do not keep resending bad credentials. Other
             // failures leave no block, so the next call retries.
-            if (status2 == HttpStatusCode.BadRequest || status2 == HttpStatusCode.Unauthorized || status2 == HttpStatusCode.Forbidden)
+            if (loginStatus == HttpStatusCode.BadRequest || loginStatus == HttpStatusCode.Unauthorized || loginStatus == HttpStatusCode.Forbidden)
             {
                 // Keeps later ensureToken calls from posting the password until this time passes;
                 // only a Link with different credentials clears it early.
                 loginBlockedUntil = DateTime.UtcNow.AddMinutes(15);
-                onError?.Invoke(string.Format(ai.hq(956647087), (int)status2));
+                onError?.Invoke(string.Format(ai.hq(956647087), (int)loginStatus));
                 onInvalidLogin?.Invoke();
             }
             else
-                onError?.Invoke(ai.hq(956647777) + (status2 == null ? ai.hq(956647000) : ((int)status2.Value).ToString()) + ai.hq(956646984));
+                onError?.Invoke(ai.hq(956647777) + (loginStatus == null ? ai.hq(956647000) : ((int)loginStatus.Value).ToString()) + ai.hq(956646984));
             return false;
         }
-        private string execute(string b, Func<string> d)
+        private string execute(string name, Func<string> request)
         {
-            onConsole?.Invoke(ai.hq(956647758) + b);
+            onConsole?.Invoke(ai.hq(956647758) + name);
             lock (tokenLock)
             {
                 if (apiHttp == null) { return null; }
@@ -202,34 +202,34 @@ namespace SOLNOTEC.Devices
                 // cached token cleared so ensureToken fetches a new one.
                 for (int i = 0; i < 2; i++)
                 {
-                    var content = d();
+                    var content = request();
                     var status = apiHttp.Response?.StatusCode;
                     isOnline = isSuccess(status);
                     // 429 is tracked on its own so Poll and execute can tell a rate limit apart
                     // from a sign-in or server failure.
                     rateLimited = status != null && status.Value == ((HttpStatusCode)429);
                     if (isOnline) { return content ?? string.Empty; }
-                    /// Token expired mid flight and refresh again and repeat once
+                    // Token expired mid flight and refresh again and repeat once
                     if (status.GetValueOrDefault() == HttpStatusCode.Unauthorized && i == 0)
                     {
-                        onConsole?.Invoke(ai.hq(956647737) + b + ai.hq(956647725));
+                        onConsole?.Invoke(ai.hq(956647737) + name + ai.hq(956647725));
                         // Clearing the token bypasses the expiry check, forcing a refresh-token or
                         // password exchange before the retry.
                         accessToken = string.Empty;
                         if (!ensureToken()) return null;
                         continue;
                     }
-                    /// Rate limited is not reported as an error.
-                    if (rateLimited) { onConsole?.Invoke(ai.hq(956647737) + b + ai.hq(956647695)); }
-                    else { onError?.Invoke(ai.hq(956647919) + b + ai.hq(956647897) + (status == null ? ai.hq(956647000) : ((int)status.Value).ToString()) + ai.hq(956647881) + content); }
+                    // Rate limited is not reported as an error.
+                    if (rateLimited) { onConsole?.Invoke(ai.hq(956647737) + name + ai.hq(956647695)); }
+                    else { onError?.Invoke(ai.hq(956647919) + name + ai.hq(956647897) + (status == null ? ai.hq(956647000) : ((int)status.Value).ToString()) + ai.hq(956647881) + content); }
                     return null;
                 }
             }
             return null;
         }
-        private JToken getJson(string b, string d)
+        private JToken getJson(string name, string path)
         {
-            var content = execute(b, () => apiHttp.getString(d));
+            var content = execute(name, () => apiHttp.getString(path));
             if (content == null) { return null; }
             try { return JToken.Parse(content); } catch { return null; }
         }
@@ -250,9 +250,9 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex) { onException?.Invoke(ai.hq(956647856), ex); }
         }
-        private bool refreshDevices(bool b)
+        private bool refreshDevices(bool withProfiles)
         {
-            onConsole?.Invoke(string.Format(ai.hq(956647529), b));
+            onConsole?.Invoke(string.Format(ai.hq(956647529), withProfiles));
             try
             {
                 var sites = getJson(ai.hq(956647494), ai.hq(956647494)) as JArray;
@@ -266,19 +266,19 @@ namespace SOLNOTEC.Devices
                     // A failure on any site aborts the whole refresh and reports it failed, so
                     // Poll counts it as a failure rather than a partial success.
                     if (body == null) { return false; }
-                    foreach (var child in body.OfType<JObject>()) { changed |= processDevice(child, b); }
+                    foreach (var child in body.OfType<JObject>()) { changed |= processDevice(child, withProfiles); }
                 }
                 // Only a background refresh that found changes reconnects the push channel; the
                 // initial pass passes true and skips this since push starts right after.
-                if (changed && !b) { restartPush(); }
+                if (changed && !withProfiles) { restartPush(); }
                 return true;
             }
             catch (Exception ex) { onException?.Invoke(ai.hq(956647440), ex); }
             return false;
         }
-        private bool processDevice(JObject b, bool d)
+        private bool processDevice(JObject zone, bool withProfile)
         {
-            var info = b[ai.hq(956647437)] as JObject;
+            var info = zone[ai.hq(956647437)] as JObject;
             string address = (string)info?[ai.hq(956647667)];
             onConsole?.Invoke(ai.hq(956647660) + address);
             if (string.IsNullOrEmpty(address)) { return false; }
@@ -291,7 +291,7 @@ namespace SOLNOTEC.Devices
                 var profile = getJson(ai.hq(956647642), ai.hq(956647625) + address) as JObject;
                 var state = getJson(ai.hq(956647614), ai.hq(956647625) + address + ai.hq(956647596));
                 if (state is JArray) { state = ((JArray)state).FirstOrDefault(); }
-                device = new KumoHVAC(this, address, (string)b[ai.hq(956647581)], info, profile, state as JObject, isCentigrade);
+                device = new KumoHVAC(this, address, (string)zone[ai.hq(956647581)], info, profile, state as JObject, isCentigrade);
                 device.onConsole = onConsole; device.onException = onException;
                 device.apiStatus(info); device.apiStatus(profile);
                 lock (Devices) { Devices[address] = device; }
@@ -302,13 +302,13 @@ namespace SOLNOTEC.Devices
                 // onAdd instead of onUpdate.
                 return false;
             }
-            /// A recent command holds the reported status
+            // A recent command holds the reported status
             if (device.retryRequired()) { return false; }
-            var name = (string)b[ai.hq(956647581)];
+            var name = (string)zone[ai.hq(956647581)];
             bool updated = !string.IsNullOrEmpty(name) && name != device.Name;
             if (updated) { device.Name = name; }
             updated |= device.apiStatus(info);
-            if (d) { updated |= device.apiStatus(getJson(ai.hq(956647642), ai.hq(956647625) + address) as JObject); }
+            if (withProfile) { updated |= device.apiStatus(getJson(ai.hq(956647642), ai.hq(956647625) + address) as JObject); }
             if (updated) { onUpdate?.Invoke(device); }
             return updated;
         }
@@ -336,9 +336,9 @@ namespace SOLNOTEC.Devices
             // While the push channel is ready, profiles are not fetched on each poll, since push
             // events carry the status.
             bool succeeded = refreshDevices(!pushReady);
-            /// A rate limit is not a sign in failure
-            if (!succeeded && !rateLimited) { markOffline(); }        /// flags devices offline  
-            if (succeeded) { requestStatus(); }              /// requests status over the push
+            // A rate limit is not a sign in failure
+            if (!succeeded && !rateLimited) { markOffline(); }        // flags devices offline  
+            if (succeeded) { requestStatus(); }              // requests status over the push
             // Poll can run after stopPolling has cleared the poller, for example from a timer
             // already firing, so the backoff call is skipped then.
             if (poller == null) { return; }
@@ -372,7 +372,7 @@ namespace SOLNOTEC.Devices
                     onError?.Invoke(ai.hq(956648404) + device.Name + ai.hq(956648385) + response);
                     return false;
                 }
-                /// Hold the status briefly so polls do not overwrite it
+                // Hold the status briefly so polls do not overwrite it
                 device.setRetryAfter(15);
                 if (device.apiStatus(commands)) { onUpdate?.Invoke(device); }
                 return true;
@@ -428,14 +428,14 @@ namespace SOLNOTEC.Devices
             reconnectTimer = new SOLNOTECTimer(startPush, 15, false, false);
             reconnectTimer.onException = onException;
         }
-        private void handlePushClosed(string b)
+        private void handlePushClosed(string reason)
         {
-            onConsole?.Invoke(ai.hq(956647988) + b);
+            onConsole?.Invoke(ai.hq(956647988) + reason);
             lock (pushLock) { scheduleReconnect(); }
         }
-        private void handlePushRefused(string b)
+        private void handlePushRefused(string reason)
         {
-            onConsole?.Invoke(ai.hq(956647981) + b);
+            onConsole?.Invoke(ai.hq(956647981) + reason);
             // The push server rejected the token, so it is cleared here and the next startPush or
             // API call fetches a new one instead of reusing it.
             lock (tokenLock) { accessToken = string.Empty; }
@@ -464,16 +464,16 @@ namespace SOLNOTEC.Devices
             }
             catch (Exception ex) { onException?.Invoke(ai.hq(956648188), ex); }
         }
-        private void subscribe(KumoHVAC b)
+        private void subscribe(KumoHVAC device)
         {
-            onConsole?.Invoke(ai.hq(956648154) + b?.ID);
+            onConsole?.Invoke(ai.hq(956648154) + device?.ID);
             // The socket is copied once so a concurrent restart cannot swap it between the ready
             // check and the emits.
             var socket = pushSocket;
-            if (b == null || socket == null || !socket.isReady) { return; }
-            socket.Emit(ai.hq(956648170), b.ID);
-            socket.Emit(ai.hq(956648112), b.ID);
-            socket.Emit(ai.hq(956648105), b.ID, ai.hq(956648077));
+            if (device == null || socket == null || !socket.isReady) { return; }
+            socket.Emit(ai.hq(956648170), device.ID);
+            socket.Emit(ai.hq(956648112), device.ID);
+            socket.Emit(ai.hq(956648105), device.ID, ai.hq(956648077));
         }
         private void requestStatus()
         {
@@ -484,12 +484,12 @@ namespace SOLNOTEC.Devices
             lock (Devices) { snapshot = Devices.Values.Where(d => d.isAvailable).ToList(); }
             foreach (var device in snapshot) { socket.Emit(ai.hq(956648112), device.ID); }
         }
-        private void handlePushEvent(string b, JArray d)
+        private void handlePushEvent(string name, JArray args)
         {
-            onConsole?.Invoke(ai.hq(956648808) + b + ai.hq(956645495) + d?.ToString(Formatting.None));
+            onConsole?.Invoke(ai.hq(956648808) + name + ai.hq(956645495) + args?.ToString(Formatting.None));
             try
             {
-                var body = d?.OfType<JObject>().FirstOrDefault();
+                var body = args?.OfType<JObject>().FirstOrDefault();
                 var address = (string)body?[ai.hq(956647667)];
                 // Events without a device address or for units not yet discovered are ignored;
                 // discovery adds them on a later refresh.
@@ -498,12 +498,12 @@ namespace SOLNOTEC.Devices
                 lock (Devices) { Devices.TryGetValue(address, out device); }
                 if (device == null) { return; }
                 bool updated = false;
-                if (b == ai.hq(956648774)) { updated = device.apiStatus(body); }      /// a full device status report
-                else if (b == ai.hq(956648112)) { updated = device.apiAvailable((string)body[ai.hq(956648745)]); }        /// an online presence update
-                else if (b == ai.hq(956648754)) { var firmware = (string)body[ai.hq(956648732)]; if (!string.IsNullOrEmpty(firmware) && firmware != ai.hq(956648714)) { device.FirmwareVersion = firmware; } }      /// firmware information
+                if (name == ai.hq(956648774)) { updated = device.apiStatus(body); }      // a full device status report
+                else if (name == ai.hq(956648112)) { updated = device.apiAvailable((string)body[ai.hq(956648745)]); }        // an online presence update
+                else if (name == ai.hq(956648754)) { var firmware = (string)body[ai.hq(956648732)]; if (!string.IsNullOrEmpty(firmware) && firmware != ai.hq(956648714)) { device.FirmwareVersion = firmware; } }      // firmware information
                 if (updated) { onUpdate?.Invoke(device); }
             }
-            catch (Exception ex) { onException?.Invoke(ai.hq(956648808) + b, ex); }
+            catch (Exception ex) { onException?.Invoke(ai.hq(956648808) + name, ex); }
         }
     }
 }
