@@ -36,7 +36,7 @@ namespace SOLNOTEC.Devices
     public override string ToString() => $"{base.ToString()},{isOn},{acMode},{heatApi},{coolApi},{fanApi},{vaneApi},{currentTemp},{humidity},{isAvailable}";
 
     private readonly SOLNOTECKumo adapter;
-    internal void setRetryAfter(int s) { retryAfter = DateTime.UtcNow.AddSeconds(s); }
+    internal void setRetryAfter(int seconds) { retryAfter = DateTime.UtcNow.AddSeconds(seconds); }
 
     private bool manual = false;
 
@@ -47,16 +47,16 @@ namespace SOLNOTEC.Devices
 
     private DateTime retryAfter = DateTime.MinValue;
 
-    internal KumoHVAC(SOLNOTECKumo a, string id, string name, JObject product, JObject profile, JObject installation, bool temperature)
+    internal KumoHVAC(SOLNOTECKumo adapter, string id, string name, JObject product, JObject profile, JObject installation, bool centigrade)
     {
-      adapter = a;
+      this.adapter = adapter;
       ID = id;
       SerialNumber = id;
       Manufacturer = "Mitsubishi";
       Model = (string)profile?["model"] ?? "Kumo Cloud";
       Name = string.IsNullOrEmpty(name) ? id : name;
 
-      isCentigrade = temperature;
+      isCentigrade = centigrade;
 
       hasThermostat = true;
       hasSync = true;
@@ -231,8 +231,8 @@ namespace SOLNOTEC.Devices
     {
       onConsole?.Invoke($"KumoHVAC[{Name}]->sendModeCommand: {mode}");
 
-      if (!modes.TryGetValue(mode ?? string.Empty, out string _mode)) return;
-      else if (_mode == "off")
+      if (!modes.TryGetValue(mode ?? string.Empty, out string apiMode)) return;
+      else if (apiMode == "off")
       {
         adapter.sendCommand(this, new JObject()
         {
@@ -246,7 +246,7 @@ namespace SOLNOTEC.Devices
         // until a status has arrived.
         var payload = setTempCommand(heatApi, coolApi);
         payload["power"] = 1;
-        payload["operationMode"] = _mode;
+        payload["operationMode"] = apiMode;
 
         adapter.sendCommand(this, payload);
       }
@@ -256,10 +256,10 @@ namespace SOLNOTEC.Devices
     {
       onConsole?.Invoke($"KumoHVAC[{Name}]->sendFanCommand: {command}");
 
-      if (!fanModes.TryGetValue(command ?? string.Empty, out string _fan)) return;
+      if (!fanModes.TryGetValue(command ?? string.Empty, out string fanSpeed)) return;
       adapter.sendCommand(this, new JObject()
       {
-        ["fanSpeed"] = _fan
+        ["fanSpeed"] = fanSpeed
       });
     }
 
@@ -267,10 +267,10 @@ namespace SOLNOTEC.Devices
     {
       onConsole?.Invoke($"KumoHVAC[{Name}]->sendSwingCommand: {command}");
 
-      if (!swingModes.TryGetValue(command ?? string.Empty, out string _vane)) return;
+      if (!swingModes.TryGetValue(command ?? string.Empty, out string airDirection)) return;
       adapter.sendCommand(this, new JObject()
       {
-        ["airDirection"] = _vane
+        ["airDirection"] = airDirection
       });
     }
 
@@ -278,7 +278,7 @@ namespace SOLNOTEC.Devices
     {
       onConsole?.Invoke($"KumoHVAC[{Name}]->setHeatTemp: {temp}");
 
-      var heat = (double)toC(temp);
+      var heat = toC(temp);
 
       // If the new heat point would pass the current cool point, both are sent equal so that heat
       // never exceeds cool.
@@ -295,7 +295,7 @@ namespace SOLNOTEC.Devices
     {
       onConsole?.Invoke($"KumoHVAC[{Name}]->setCoolTemp: {temp}");
 
-      var cool = (double)toC(temp);
+      var cool = toC(temp);
 
       // If the new cool point would fall below the current heat point, both are sent equal so that
       // cool never drops below heat.
@@ -345,28 +345,28 @@ namespace SOLNOTEC.Devices
 
     // State changes
 
-    private static string readCorF(Dictionary<string, string> dict, string key)
+    private static string displayKey(Dictionary<string, string> dict, string value)
     {
-      if (string.IsNullOrEmpty(key)) return string.Empty;
+      if (string.IsNullOrEmpty(value)) return string.Empty;
       // Maps an API value back to its display key; an unknown value is returned as it stands so
       // that it still shows.
-      return dict.FirstOrDefault(x => x.Value.Equals(key, StringComparison.OrdinalIgnoreCase)).Key ?? key;
+      return dict.FirstOrDefault(x => x.Value.Equals(value, StringComparison.OrdinalIgnoreCase)).Key ?? value;
     }
 
     /// <summary>
     /// Once any explicit availability has been received, manual stays set and the "online" field in
     /// later status payloads is ignored.
     /// </summary>
-    internal bool apiAvailable(string w)
+    internal bool apiAvailable(string presence)
     {
-      onConsole?.Invoke($"KumoHVAC[{Name}]->apiAvailable: {w}");
+      onConsole?.Invoke($"KumoHVAC[{Name}]->apiAvailable: {presence}");
 
-      if (string.IsNullOrEmpty(w)) return false;
+      if (string.IsNullOrEmpty(presence)) return false;
 
       var o = isAvailable;
       manual = true;
 
-      isAvailable = w.Equals("online", StringComparison.OrdinalIgnoreCase);
+      isAvailable = presence.Equals("online", StringComparison.OrdinalIgnoreCase);
 
       return (o != isAvailable);
     }
@@ -421,7 +421,7 @@ namespace SOLNOTEC.Devices
         isOn = (power.Value != 0 && acMode.Length > 0);
       }
 
-      currentMode = isOn ? readCorF(modes, acMode) : "off";
+      currentMode = isOn ? displayKey(modes, acMode) : "off";
 
       // API mode temperatures
 
@@ -449,14 +449,14 @@ namespace SOLNOTEC.Devices
       temp = (string)payload["fanSpeed"];
       if (!string.IsNullOrEmpty(temp)) fanApi = temp;
 
-      currentFanMode = readCorF(fanModes, fanApi);
+      currentFanMode = displayKey(fanModes, fanApi);
 
       // Vane setting
 
       temp = (string)payload["airDirection"];
       if (!string.IsNullOrEmpty(temp)) vaneApi = temp;
 
-      if (hasSwing) currentSwing = readCorF(swingModes, vaneApi);
+      if (hasSwing) currentSwing = displayKey(swingModes, vaneApi);
 
       // Return true if updated
 
