@@ -17,18 +17,18 @@ namespace SOLNOTEC.License
     private bool _isOn = false; public bool isOn { get { return _isOn; } private set { _isOn = value; } }
     private Assembly phAssembly;
     private string phEntry;
-    private bool phPrint = false;
+    private bool phAtStart = false;
     private Support.SOLNOTECLogger _logger = new Support.SOLNOTECLogger();
     private Support.SOLNOTECFileFlag phDebug;
 
-    private Support.SOLNOTECFileFlag phTest;
+    private Support.SOLNOTECFileFlag phDevelopment;
     private string _driverVersion = "UNKNOWN"; public string driverVersion { get { return _driverVersion; } private set { _driverVersion = value; } }
 
     public SOLNOTECDebugSwitch(Assembly assembly, string module, bool atStart)
     {
       phAssembly = assembly;
       phEntry = module;
-      phPrint = atStart;
+      phAtStart = atStart;
 
       isOn = atStart;
 
@@ -44,7 +44,7 @@ namespace SOLNOTEC.License
       onConsole?.Invoke("SOLNOTECDebugSwitch -> Dispose");
 
       phDebug?.Dispose();
-      phTest?.Dispose();
+      phDevelopment?.Dispose();
       Logger?.Stop();
     }
     public void Start()
@@ -58,16 +58,16 @@ namespace SOLNOTEC.License
 
       onConsole?.Invoke($"SOLNOTECDebugSwitch -> Start: {assembly}");
 
-      if (phPrint) CrestronConsole.PrintLine($"{phEntry} {driverVersion} -> loaded");
+      if (phAtStart) CrestronConsole.PrintLine($"{phEntry} {driverVersion} -> loaded");
 
       // Two watched flag files in the options folder: one named after this assembly and one shared
       // development flag.
       phDebug = new Support.SOLNOTECFileFlag(SOLNOTECLicensePaths.cOptions, assembly);
-      phTest = new Support.SOLNOTECFileFlag(SOLNOTECLicensePaths.cOptions, SOLNOTECLicensePaths.cDevelopment);
+      phDevelopment = new Support.SOLNOTECFileFlag(SOLNOTECLicensePaths.cOptions, SOLNOTECLicensePaths.cDevelopment);
 
-      foreach (var x in new Support.SOLNOTECFileFlag[] { phDebug, phTest })
+      foreach (var x in new Support.SOLNOTECFileFlag[] { phDebug, phDevelopment })
       {
-        x.onException = phException;
+        x.onException = flagException;
         x.onChanged = flagChanged;
         x.Start();
       }
@@ -81,9 +81,9 @@ namespace SOLNOTEC.License
     {
       onConsole?.Invoke("SOLNOTECDebugSwitch -> evaluate");
 
-      // phPrint never changes after construction, so a switch created with atStart stays on
+      // phAtStart never changes after construction, so a switch created with atStart stays on
       // whatever the flags do.
-      var o = (phPrint || (phDebug?.isSet ?? false) || (phTest?.isSet ?? false));
+      var o = (phAtStart || (phDebug?.isSet ?? false) || (phDevelopment?.isSet ?? false));
 
       if (o == isOn) return;
 
@@ -103,7 +103,7 @@ namespace SOLNOTEC.License
       // Keeps any display handler already set, so console output is wired only once.
       if (Logger.displayMessage == null) Logger.displayMessage = message;
     }
-    private void phException(string message, Exception ex)
+    private void flagException(string message, Exception ex)
     {
       onException?.Invoke(message, ex);
     }
