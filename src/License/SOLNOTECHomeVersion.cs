@@ -62,17 +62,17 @@ namespace SOLNOTEC.License
         var output = string.Empty;
         var result = CrestronConsole.SendControlSystemCommand("VER", ref output);
         
-        var group = regexVersionGroup(output);
+        var match = regexVersionGroup(output);
 
-        onConsole?.Invoke($"SOLNOTECHomeVersion::lookup - CrestronConsole result={result}; match={group.Success}");
+        onConsole?.Invoke($"SOLNOTECHomeVersion::lookup - CrestronConsole result={result}; match={match.Success}");
 
-        if (group.Success)
+        if (match.Success)
         {
           // Both patterns put the version text in group 1 and its major and minor numbers in
           // groups 2 and 3.
-          _major = int.Parse(group.Groups[2].Value);
-          _minor  = int.Parse(group.Groups[3].Value);
-          _versionString = group.Groups[1].Value;
+          _major = int.Parse(match.Groups[2].Value);
+          _minor  = int.Parse(match.Groups[3].Value);
+          _versionString = match.Groups[1].Value;
         }
       }
       catch(Exception ex)
